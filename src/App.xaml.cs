@@ -1,0 +1,4 @@
+namespace lanvozo
+{
+    public partial class App { }
+}

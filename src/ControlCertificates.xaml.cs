@@ -8,6 +8,7 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using lanvozo.Properties;
+using R = lanvozo.Properties.ResourceStrings;
 
 namespace lanvozo
 {

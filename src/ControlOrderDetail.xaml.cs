@@ -1,9 +1,9 @@
 using Microsoft.Win32;
 using lanvozo.api;
-using lanvozo.api.Json;
+using static lanvozo.api.Json;
 using lanvozo.controls;
-using lanvozo.api.Response;
 using lanvozo.Properties;
+using R = lanvozo.Properties.ResourceStrings;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using lanvozo.api;
 using lanvozo.Properties;
+using R = lanvozo.Properties.ResourceStrings;
 
 namespace lanvozo
 {

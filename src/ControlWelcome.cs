@@ -19,7 +19,7 @@ namespace lanvozo
             string key = editApiKey.Text;
             if (key.Length != 100)
             {
-                WindowDialog.showMessage(_mainWindow, Properties.R.settings_apikey_error);
+                WindowDialog.showMessage(_mainWindow, Properties.ResourceStrings.settings_apikey_error);
                 return;
             }
 

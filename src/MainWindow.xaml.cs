@@ -1,5 +1,6 @@
 using lanvozo.api;
 using lanvozo.Properties;
+using R = lanvozo.Properties.ResourceStrings;
 using System;
 using System.Collections.Generic;
 using System.Linq;

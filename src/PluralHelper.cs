@@ -1,4 +1,5 @@
 using lanvozo.Properties;
+using R = lanvozo.Properties.ResourceStrings;
 using System;
 
 namespace lanvozo

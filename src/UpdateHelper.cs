@@ -1,5 +1,5 @@
 using lanvozo.api;
-using lanvozo.api.Json;
+using static lanvozo.api.Json;
 using System;
 using System.IO;
 using System.Net;

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using lanvozo.Properties;
+using R = lanvozo.Properties.ResourceStrings;
 
 namespace lanvozo
 {

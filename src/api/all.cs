@@ -463,7 +463,7 @@ namespace lanvozo.api
         /// <param name="orderId">ID of the order.</param>
         /// <param name="onlyLeaf">True when downloading only leaf certificate.</param>
         /// <returns>Downloaded file or null on error.</returns>
-        public static async Task<string> downloadCertificateAsync(int orderId, bool onlyLeaf)
+        public static async Task<string> downloadCertificateAsync(int orderId, bool onlyLeaf = true)
         {
             // Returns the response text unchanged; onlyLeaf true selects the leaf path, false the
             // intermediate path, and the order id fills {0}.

@@ -45,8 +45,12 @@ namespace lanvozo
 				return;
 			}
 
+			// The popup is a window of its own: it opens with the help screen and closes once the
+			// screen is left, and activating the window later doesn't bring it back.
+			popup.IsOpen = true;
+			Unloaded += (ss, ee) => popup.IsOpen = false;
 			mainWindow.Deactivated += (ss, ee) => popup.IsOpen = false;
-			mainWindow.Activated += (ss, ee) => popup.IsOpen = true;
+			mainWindow.Activated += (ss, ee) => popup.IsOpen = IsLoaded;
 			mainWindow.LocationChanged += (ss, ee) => bumpPopup();
 			mainWindow.SizeChanged += (ss, ee) => bumpPopup();
 		}

@@ -69,5 +69,26 @@ namespace lanvozo.Tests
                 Thread.CurrentThread.CurrentUICulture = culture;
             }
         }
+
+        [Fact]
+        public void dayCountsTakeTheFormOfTheirLanguage()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
+                Assert.Equal("1 day", PluralHelper.getPluralString("detail_days", 1));
+                Assert.Equal("3 days", PluralHelper.getPluralString("detail_days", 3));
+                Assert.Equal("12 days", PluralHelper.getPluralString("detail_days", 12));
+
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("cs-CZ");
+                Assert.Equal("4 dny", PluralHelper.getPluralString("detail_days", 4));
+                Assert.Equal("5 dní", PluralHelper.getPluralString("detail_days", 5));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
+        }
     }
 }

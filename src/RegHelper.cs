@@ -10,6 +10,7 @@ namespace lanvozo
         private const string KEY_API_KEY = "api_key";         // REG_SZ
         private const string KEY_LANGUAGE = "language";       // REG_SZ
         private const string KEY_DEBUG = "debug";             // REG_DWORD
+        private const string KEY_API_URL = "api_url";         // REG_SZ
         public const string REG_PATH = @"Software\QUARETIX\LanvoZo\";
 
         // Outlook signing, S/MIME
@@ -98,6 +99,11 @@ namespace lanvozo
         public static bool setLanguage(string language)
         {
             return setValue(KEY_LANGUAGE, language);
+        }
+
+        public static string getApiUrl()
+        {
+            return (string) getValue(KEY_API_URL);
         }
 
         public static bool getDebug()

@@ -188,8 +188,8 @@ namespace lanvozo.api
 
 
         /// <summary>
-        /// Set once in the static constructor from RegHelper.getDebug(); being static readonly, it
-        /// cannot change for the rest of the process.
+        /// Set once in the static constructor from RegHelper.getApiUrl(), or else from
+        /// RegHelper.getDebug(); being static readonly, it cannot change for the rest of the process.
         /// </summary>
         private static readonly string _apiUrl = null;
         private const string API_URL = "https://www.certstore.example/api";
@@ -239,7 +239,8 @@ namespace lanvozo.api
 
             // All command paths are appended to this base as plain strings, so each constant
             // starts with a slash.
-            _apiUrl = RegHelper.getDebug() ? API_URL_DEBUG : API_URL;
+            // The api_url setting points the program at another server.
+            _apiUrl = RegHelper.getApiUrl() ?? (RegHelper.getDebug() ? API_URL_DEBUG : API_URL);
         }
 
         /// <summary>

@@ -52,7 +52,18 @@ class Order
 {
     public JsonObject json = null!;
     public string? certificatePem;
-    public string? reissueCsr;
+    private string? _reissueCsr;
+
+    // The request of a pending reissue; reissue_pending follows it.
+    public string? reissueCsr
+    {
+        get { return _reissueCsr; }
+        set
+        {
+            _reissueCsr = value;
+            json["reissue_pending"] = value != null;
+        }
+    }
 
     public string state
     {
@@ -96,6 +107,7 @@ class Store
                 order.json.TryAdd(contact.Key, contact.Value!.DeepClone());
             }
 
+            bool reissuePending = order.json["reissue_pending"]?.GetValue<bool>() == true;
             if (order.state == "requested" || order.state == "published")
             {
                 order.json["csr"] = makeRequest(order.domain);
@@ -104,7 +116,7 @@ class Store
             {
                 sign(order, (string)order.json["csr"]!, DateTime.Parse((string)order.json["certificate_valid_from"]!), DateTime.Parse((string)order.json["certificate_valid_till"]!));
             }
-            if (order.json["reissue_pending"]?.GetValue<bool>() == true)
+            if (reissuePending)
             {
                 order.reissueCsr = makeRequest(order.domain);
             }
@@ -176,7 +188,6 @@ class Store
             else if (order.state == "published" && order.reissueCsr != null)
             {
                 sign(order, order.reissueCsr, DateTime.Now, DateTime.Parse((string)order.json["certificate_valid_till"]!));
-                order.reissueCsr = null;
             }
             else
             {
@@ -199,7 +210,6 @@ class Store
                 return error(400, "The CSR is not a valid request for " + order.domain);
             }
             order.reissueCsr = csr;
-            order.json["reissue_pending"] = true;
             return json(new JsonObject());
         });
     }
@@ -213,7 +223,6 @@ class Store
                 return error(400, "No reissue is pending for order " + id);
             }
             order.reissueCsr = null;
-            order.json["reissue_pending"] = false;
             return json(new JsonObject());
         });
     }
@@ -291,7 +300,7 @@ class Store
         }
         order.json["certificate_valid_from"] = date(from);
         order.json["certificate_valid_till"] = date(till);
-        order.json["reissue_pending"] = false;
+        order.reissueCsr = null;
         order.state = "published";
     }
 }

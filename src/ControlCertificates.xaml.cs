@@ -174,7 +174,7 @@ namespace lanvozo
                 if(certPwd != null)
                 {
                     cert = new X509Certificate2(certPath, certPwd,
-                        machine ? X509KeyStorageFlags.MachineKeySet : X509KeyStorageFlags.UserKeySet);
+                        (machine ? X509KeyStorageFlags.MachineKeySet : X509KeyStorageFlags.UserKeySet) | X509KeyStorageFlags.PersistKeySet);
                 }
                 else
                 {

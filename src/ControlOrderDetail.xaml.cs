@@ -43,6 +43,7 @@ namespace lanvozo
 
         private MainWindow _mainWindow;
 
+        private int _orderId;
         private OrderDetail _orderDetail;
         private ProductDefinitions _productDefinitions;
 
@@ -76,6 +77,7 @@ namespace lanvozo
             panelError.Visibility = Visibility.Collapsed;
             panelLoading.Visibility = Visibility.Visible;
             scrollContent.Visibility = Visibility.Collapsed;
+            _orderId = orderId;
 
             if (productDefinitions == null)
             {
@@ -318,7 +320,7 @@ namespace lanvozo
 
         private async void onClickReload(object sender, RoutedEventArgs e)
         {
-            await loadDetailAsync(_orderDetail.order_id, _productDefinitions);
+            await loadDetailAsync(_orderId, _productDefinitions);
         }
 
         private async void onClickCertDownload(object sender, RoutedEventArgs e)

@@ -83,10 +83,18 @@ namespace lanvozo.Tests
         }
 
         [Fact]
-        public async Task updateIsOffered()
+        public async Task updateIsOfferedBeforeTheKeyIsSet()
         {
-            Assert.True(await UpdateHelper.checkForUpdateAsync());
-            Assert.Equal("1.1.0", UpdateHelper.getAvailableVersion());
+            await ApiHelper.setApiKeyAsync(null);
+            try
+            {
+                Assert.True(await UpdateHelper.checkForUpdateAsync());
+                Assert.Equal("1.1.0", UpdateHelper.getAvailableVersion());
+            }
+            finally
+            {
+                await ApiHelper.setApiKeyAsync(_store.apiKey);
+            }
         }
 
         // A PKCS#10 request with the subject the program writes, made by openssl.

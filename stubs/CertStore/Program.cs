@@ -16,7 +16,7 @@ var store = new Store(data);
 
 app.Use(async (context, next) =>
 {
-    if (context.Request.Path.StartsWithSegments("/api") && context.Request.Headers["X-Auth-Token"] != (string?)data["api_key"])
+    if (context.Request.Path.StartsWithSegments("/api") && context.Request.Path != "/api/app-info" && context.Request.Headers["X-Auth-Token"] != (string?)data["api_key"])
     {
         await Store.error(401, "Invalid API key").ExecuteAsync(context);
         return;

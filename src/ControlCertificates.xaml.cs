@@ -125,7 +125,7 @@ namespace lanvozo
 
             if(dlg.ShowDialog() == true)
             {
-                bool pfxCert = dlg.FileName.EndsWith(".pfx");
+                bool pfxCert = dlg.FileName.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase);
 
                 var dlgOpts = new WindowDialog(_mainWindow, 0);
                 dlgOpts.setTitle(R.certopts_title);
@@ -189,14 +189,15 @@ namespace lanvozo
                     }
                 }
 
-                X509Store store = new X509Store(StoreName.My,
-                        machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
+                using (X509Store store = new X509Store(StoreName.My,
+                        machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
 
-                store.Open(OpenFlags.ReadWrite);
+                    store.Add(cert);
 
-                store.Add(cert);
-
-                store.Close();
+                    store.Close();
+                }
 
                 return null;
             }
@@ -278,14 +279,15 @@ namespace lanvozo
         {
             try
             {
-                var store = new X509Store(StoreName.My,
-                    machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
+                using (var store = new X509Store(StoreName.My,
+                    machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
 
-                store.Open(OpenFlags.ReadWrite);
+                    store.Remove(certificate);
 
-                store.Remove(certificate);
-
-                store.Close();
+                    store.Close();
+                }
 
                 return null;
             }

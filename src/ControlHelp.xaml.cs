@@ -46,13 +46,25 @@ namespace lanvozo
 			}
 
 			// The popup is a window of its own: it opens with the help screen and closes once the
-			// screen is left, and activating the window later doesn't bring it back.
+			// screen is left, and the window's handlers are let go then, so activating the window
+			// later doesn't bring it back.
 			popup.IsOpen = true;
-			Unloaded += (ss, ee) => popup.IsOpen = false;
-			mainWindow.Deactivated += (ss, ee) => popup.IsOpen = false;
-			mainWindow.Activated += (ss, ee) => popup.IsOpen = IsLoaded;
-			mainWindow.LocationChanged += (ss, ee) => bumpPopup();
-			mainWindow.SizeChanged += (ss, ee) => bumpPopup();
+			EventHandler onDeactivated = (ss, ee) => popup.IsOpen = false;
+			EventHandler onActivated = (ss, ee) => popup.IsOpen = IsLoaded;
+			EventHandler onLocationChanged = (ss, ee) => bumpPopup();
+			System.Windows.SizeChangedEventHandler onSizeChanged = (ss, ee) => bumpPopup();
+			Unloaded += (ss, ee) =>
+			{
+				popup.IsOpen = false;
+				mainWindow.Deactivated -= onDeactivated;
+				mainWindow.Activated -= onActivated;
+				mainWindow.LocationChanged -= onLocationChanged;
+				mainWindow.SizeChanged -= onSizeChanged;
+			};
+			mainWindow.Deactivated += onDeactivated;
+			mainWindow.Activated += onActivated;
+			mainWindow.LocationChanged += onLocationChanged;
+			mainWindow.SizeChanged += onSizeChanged;
 		}
 
 		private void bumpPopup()

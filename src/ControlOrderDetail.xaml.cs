@@ -496,25 +496,27 @@ namespace lanvozo
             {
                 X509Certificate2Collection collection;
 
-                X509Store store = new X509Store(StoreName.My, machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadWrite);
-
-                collection = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
-                if (collection.Count == 0)
+                using (X509Store store = new X509Store(StoreName.My, machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
                 {
-                    return false;
-                }
+                    store.Open(OpenFlags.ReadWrite);
 
-                if (collection[0].HasPrivateKey)
-                {
-                    if (WindowDialog.showQuestion(_mainWindow, R.detail_cert_uninstall_privatekey, R.btn_cancel, R.detail_cert_uninstall_privatekey_confirm))
+                    collection = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
+                    if (collection.Count == 0)
                     {
                         return false;
                     }
-                }
 
-                store.Remove(collection[0]);
-                store.Close();
+                    if (collection[0].HasPrivateKey)
+                    {
+                        if (WindowDialog.showQuestion(_mainWindow, R.detail_cert_uninstall_privatekey, R.btn_cancel, R.detail_cert_uninstall_privatekey_confirm))
+                        {
+                            return false;
+                        }
+                    }
+
+                    store.Remove(collection[0]);
+                    store.Close();
+                }
             }
             catch (Exception e)
             {
@@ -567,10 +569,12 @@ namespace lanvozo
                 X509Certificate2 certFile = new X509Certificate2();
                 certFile.Import(Encoding.UTF8.GetBytes(licenseResponse));
 
-                X509Store store = new X509Store(StoreName.My, machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadWrite);
-                store.Add(certFile);
-                store.Close();
+                using (X509Store store = new X509Store(StoreName.My, machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(certFile);
+                    store.Close();
+                }
 
                 if (machine)
                 {
@@ -741,10 +745,12 @@ namespace lanvozo
                     CertificateRequest request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
                     X509Certificate2 cert = new X509Certificate2(request.CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(365)).Export(X509ContentType.Pfx), "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-                    X509Store store = new X509Store(CERT_STORE_REQUEST, StoreLocation.LocalMachine);
-                    store.Open(OpenFlags.ReadWrite);
-                    store.Add(cert);
-                    store.Close();
+                    using (X509Store store = new X509Store(CERT_STORE_REQUEST, StoreLocation.LocalMachine))
+                    {
+                        store.Open(OpenFlags.ReadWrite);
+                        store.Add(cert);
+                        store.Close();
+                    }
 
                     return createPemEncodedRequest(request);
                 }
@@ -830,17 +836,21 @@ namespace lanvozo
                 X509Certificate2 finalCertUser = new X509Certificate2(certWithPrivateKey.Export(X509ContentType.Pfx), "", X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
 
-                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Add(finalCertMachine);
-                store.Close();
+                using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(finalCertMachine);
+                    store.Close();
+                }
 
                 _isCertInstalledMachine = true;
 
-                X509Store storeUser = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                storeUser.Open(OpenFlags.ReadWrite);
-                storeUser.Add(finalCertUser);
-                storeUser.Close();
+                using (X509Store storeUser = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+                {
+                    storeUser.Open(OpenFlags.ReadWrite);
+                    storeUser.Add(finalCertUser);
+                    storeUser.Close();
+                }
 
                 _isCertInstalledUser = true;
 
@@ -1035,12 +1045,14 @@ namespace lanvozo
         {
             try
             {
-                X509Store store = new X509Store(CERT_STORE_REQUEST, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
+                using (X509Store store = new X509Store(CERT_STORE_REQUEST, StoreLocation.LocalMachine))
+                {
+                    store.Open(OpenFlags.ReadWrite);
 
-                store.Remove(cert);
+                    store.Remove(cert);
 
-                store.Close();
+                    store.Close();
+                }
 
                 return true;
             }

@@ -32,7 +32,8 @@ namespace lanvozo
             var pairs = new Dictionary<string, string>();
             for (int i = 1; i < args.Length; i++)
             {
-                if (args.Length == i + 1 || args[i + 1].StartsWith("-"))
+                // A password or path is taken as it is, even when it begins with a dash
+                if (args.Length == i + 1 || (args[i + 1].StartsWith("-") && args[i] != ARG_CERT_PWD && args[i] != ARG_CERT_PATH))
                 {
                     pairs.Add(args[i], string.Empty);
                 }

@@ -48,13 +48,15 @@ namespace lanvozo
         {
             try
             {
-                var key = mHKCU.OpenSubKey(REG_PATH);
-                if (key == null)
+                using (var key = mHKCU.OpenSubKey(REG_PATH))
                 {
-                    return null;
-                }
+                    if (key == null)
+                    {
+                        return null;
+                    }
 
-                return key.GetValue(keyName);
+                    return key.GetValue(keyName);
+                }
             }
             catch (Exception)
             {
@@ -66,14 +68,16 @@ namespace lanvozo
         {
             try
             {
-                var key = mHKCU.CreateSubKey(REG_PATH);
-                if (key == null)
+                using (var key = mHKCU.CreateSubKey(REG_PATH))
                 {
-                    return false;
-                }
+                    if (key == null)
+                    {
+                        return false;
+                    }
 
-                key.SetValue(keyName, keyValue);
-                return true;
+                    key.SetValue(keyName, keyValue);
+                    return true;
+                }
             }
             catch (Exception)
             {
@@ -121,13 +125,15 @@ namespace lanvozo
         {
             try
             {
-                var defaultProfileKey = mHKCU.OpenSubKey(defaultProfilePath);
-                if (defaultProfileKey == null)
+                using (var defaultProfileKey = mHKCU.OpenSubKey(defaultProfilePath))
                 {
-                    return null;
-                }
+                    if (defaultProfileKey == null)
+                    {
+                        return null;
+                    }
 
-                return (string) defaultProfileKey.GetValue(OUTLOOK_KEY_DEFAULT_PROFILE);
+                    return (string) defaultProfileKey.GetValue(OUTLOOK_KEY_DEFAULT_PROFILE);
+                }
             }
             catch (Exception)
             {
@@ -153,26 +159,28 @@ namespace lanvozo
                 }
 
                 var profilePath = String.Format(securityPath, defaultProfile);
-                var securityKey = mHKCU.OpenSubKey(profilePath);
-                if (securityKey == null)
+                using (var securityKey = mHKCU.OpenSubKey(profilePath))
                 {
-                    return false;
-                }
+                    if (securityKey == null)
+                    {
+                        return false;
+                    }
 
-                var settings = (byte[]) securityKey.GetValue(OUTLOOK_KEY_SECURITY_SETTINGS);
-                if (settings == null || (settings[0] & OUTLOOK_FLAG_SIGN_BY_DEFAULT) == 0)
-                {
-                    return false;
-                }
+                    var settings = (byte[]) securityKey.GetValue(OUTLOOK_KEY_SECURITY_SETTINGS);
+                    if (settings == null || (settings[0] & OUTLOOK_FLAG_SIGN_BY_DEFAULT) == 0)
+                    {
+                        return false;
+                    }
 
-                var profiles = (byte[]) securityKey.GetValue(OUTLOOK_KEY_SECURITY_PROFILES);
-                if (profiles == null)
-                {
-                    return false;
-                }
+                    var profiles = (byte[]) securityKey.GetValue(OUTLOOK_KEY_SECURITY_PROFILES);
+                    if (profiles == null)
+                    {
+                        return false;
+                    }
 
-                securityKey.Close();
-                return true;
+                    securityKey.Close();
+                    return true;
+                }
             }
             catch (Exception)
             {

@@ -11,8 +11,8 @@ namespace lanvozo
 {
     class UpdateHelper
     {
-        private const string UPDATE_PATH = "lanvozo.upd";
-        private const string BACKUP_PATH = "lanvozo.bak";
+        private static readonly string UPDATE_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lanvozo.upd");
+        private static readonly string BACKUP_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lanvozo.bak");
 
         private static AppInfo _appInfo;
 
@@ -74,7 +74,7 @@ namespace lanvozo
             }
 
             // Replace
-            var thisAppFile = AppDomain.CurrentDomain.FriendlyName;
+            var thisAppFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName);
             try
             {
                 if (File.Exists(BACKUP_PATH))
@@ -87,6 +87,12 @@ namespace lanvozo
             }
             catch (Exception e)
             {
+                // Put the application back when the new file could not take its place
+                if (File.Exists(BACKUP_PATH) && !File.Exists(thisAppFile))
+                {
+                    File.Move(BACKUP_PATH, thisAppFile);
+                }
+
                 LogHelper.e("Update replacement error: " + e.Message);
                 return "(R) " + e.Message;
             }

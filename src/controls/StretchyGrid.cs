@@ -13,7 +13,7 @@ namespace lanvozo.controls {
 
         public static readonly DependencyProperty ItemSpacingProperty =
              DependencyProperty.Register("ItemSpacing", typeof(double), typeof(StretchyGrid), new
-                FrameworkPropertyMetadata(double.NaN,
+                FrameworkPropertyMetadata(0.0,
                 FrameworkPropertyMetadataOptions.AffectsMeasure));
 
         [System.ComponentModel.TypeConverter(typeof(LengthConverter))]
@@ -34,6 +34,10 @@ namespace lanvozo.controls {
 
         protected override Size MeasureOverride(Size constraint) {
 
+            // With unbounded width, as in a horizontal scroll area, all children share one line, each taking its minimum width and a spacing
+            if (double.IsInfinity(constraint.Width)) {
+                constraint.Width = Children.Count * (ItemMinWidth + ItemSpacing);
+            }
             _childrenPerLine = (int)((constraint.Width + ItemSpacing) / (ItemMinWidth + ItemSpacing));
             if (_childrenPerLine > Children.Count) {
                 _childrenPerLine = Children.Count;

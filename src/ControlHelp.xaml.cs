@@ -50,7 +50,7 @@ namespace lanvozo
 			// later doesn't bring it back.
 			popup.IsOpen = true;
 			EventHandler onDeactivated = (ss, ee) => popup.IsOpen = false;
-			EventHandler onActivated = (ss, ee) => popup.IsOpen = IsLoaded;
+			EventHandler onActivated = (ss, ee) => popup.IsOpen = true;
 			EventHandler onLocationChanged = (ss, ee) => bumpPopup();
 			System.Windows.SizeChangedEventHandler onSizeChanged = (ss, ee) => bumpPopup();
 			Unloaded += (ss, ee) =>

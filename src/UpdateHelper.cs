@@ -74,7 +74,7 @@ namespace lanvozo
             }
 
             // Replace
-            var thisAppFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName);
+            var thisAppFile = Assembly.GetExecutingAssembly().Location;
             try
             {
                 if (File.Exists(BACKUP_PATH))

@@ -328,8 +328,8 @@ namespace lanvozo
             btnCertDownload.IsEnabled = false;
             btnCertDownload.Tag = R.detail_cert_downloading;
 
-            string licenseResponse = await downloadCertificateAsync(_orderDetail.order_id);
-            if (licenseResponse != null)
+            string downloadedCertificate = await downloadCertificateAsync(_orderDetail.order_id);
+            if (downloadedCertificate != null)
             {
                 SaveFileDialog saveDialog = new SaveFileDialog();
                 saveDialog.FileName = _orderDetail.domain + "-" + _orderDetail.order_id;
@@ -339,7 +339,7 @@ namespace lanvozo
                 if (saveDialog.ShowDialog() == true)
                 {
                     using (StreamWriter outputFile = new StreamWriter(saveDialog.FileName))
-                        await outputFile.WriteAsync(licenseResponse);
+                        await outputFile.WriteAsync(downloadedCertificate);
                 }
             }
 
@@ -396,7 +396,7 @@ namespace lanvozo
             btnCertExportPfx.IsEnabled = false;
             btnCertExportPfx.Tag = R.detail_cert_pfx_exporting;
 
-            Task<string> licenseResponse = downloadCertificateAsync(_orderDetail.order_id, false);
+            Task<string> downloadedCertificate = downloadCertificateAsync(_orderDetail.order_id, false);
 
             SaveFileDialog saveDialog = new SaveFileDialog();
             saveDialog.FileName = _orderDetail.domain + "-" + _orderDetail.order_id;
@@ -425,7 +425,7 @@ namespace lanvozo
             }
             string password = controlPfxPassword.password.Password;
 
-            certExportPfx(await licenseResponse, filePath, password);
+            certExportPfx(await downloadedCertificate, filePath, password);
 
             btnCertExportPfx.Tag = null;
             btnCertExportPfx.IsEnabled = true;
@@ -554,8 +554,8 @@ namespace lanvozo
                 btnCertInstallUser.Tag = R.detail_cert_installing;
             }
 
-            string licenseResponse = await downloadCertificateAsync(_orderDetail.order_id);
-            if (licenseResponse == null)
+            string downloadedCertificate = await downloadCertificateAsync(_orderDetail.order_id);
+            if (downloadedCertificate == null)
             {
                 btnCertInstallMachine.Tag = null;
                 btnCertInstallUser.Tag = null;
@@ -567,7 +567,7 @@ namespace lanvozo
             try
             {
                 X509Certificate2 certFile = new X509Certificate2();
-                certFile.Import(Encoding.UTF8.GetBytes(licenseResponse));
+                certFile.Import(Encoding.UTF8.GetBytes(downloadedCertificate));
 
                 using (X509Store store = new X509Store(StoreName.My, machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
                 {
@@ -810,8 +810,8 @@ namespace lanvozo
             btnCSRAccept.IsEnabled = false;
             btnCSRAccept.Tag = R.detail_cert_installing;
 
-            string licenseResponse = await downloadCertificateAsync(_orderDetail.order_id);
-            if (licenseResponse == null)
+            string downloadedCertificate = await downloadCertificateAsync(_orderDetail.order_id);
+            if (downloadedCertificate == null)
             {
                 btnCertInstallMachine.IsEnabled = true;
                 btnCertInstallUser.IsEnabled = true;
@@ -823,7 +823,7 @@ namespace lanvozo
             try
             {
                 X509Certificate2 certFile = new X509Certificate2();
-                certFile.Import(Encoding.UTF8.GetBytes(licenseResponse));
+                certFile.Import(Encoding.UTF8.GetBytes(downloadedCertificate));
 
                 X509Certificate2 requestCert = getRequestCert();
                 RSA rsa = requestCert.GetRSAPrivateKey();

@@ -250,8 +250,7 @@ namespace lanvozo
             bool reissue = !orderDetail.is_readonly && published && !orderInfo.reissuePending;
             btnReissue.Visibility = reissue ? Visibility.Visible : Visibility.Collapsed;
 
-            bool canReissueCancel = !orderDetail.is_readonly && orderInfo.reissuePending;
-            bool reissueCancel = canReissueCancel;
+            bool reissueCancel = !orderDetail.is_readonly && orderInfo.reissuePending;
             btnReissueCancel.Visibility = reissueCancel ? Visibility.Visible : Visibility.Collapsed;
 
             bool renew = !orderDetail.is_readonly && orderInfo.isExpiring;
@@ -1020,7 +1019,7 @@ namespace lanvozo
                 X509Certificate2 latestRequest = null;
                 foreach (X509Certificate2 cert in store.Certificates)
                 {
-                    if (cert.Subject.Contains(_orderDetail.domain) && cert.Subject.Contains(_orderDetail.order_id.ToString() ?? ""))
+                    if (cert.Subject.Contains(_orderDetail.domain) && cert.Subject.Contains(_orderDetail.order_id.ToString()))
                     {
                         if ((latestRequest == null) || (latestRequest.NotBefore < cert.NotBefore))
                         {

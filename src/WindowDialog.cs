@@ -109,8 +109,7 @@ namespace lanvozo
                 dialog.setTitle(title);
             }
 
-            var tv = new TextBlock { Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap, Text = message };
-            dialog.setContent(tv);
+            dialog.setContent(new TextBlock { Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap, Text = message });
             dialog.setPositiveButton(R.btn_ok);
             dialog.ShowDialog();
         }
@@ -123,8 +122,7 @@ namespace lanvozo
                 dialog.setTitle(title);
             }
 
-            var tv = new TextBlock { Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap, Text = question };
-            dialog.setContent(tv);
+            dialog.setContent(new TextBlock { Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap, Text = question });
             dialog.setPositiveButton(positiveButton);
             dialog.setNegativeButton(negativeButton);
             dialog.ShowDialog();
@@ -140,8 +138,7 @@ namespace lanvozo
                 dialog.setTitle(title);
             }
 
-            var tv = new TextBlock { Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap, Text = message };
-            dialog.setContent(tv);
+            dialog.setContent(new TextBlock { Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap, Text = message });
             dialog.setPreventClosing(true);
             dialog.Show();
 

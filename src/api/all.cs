@@ -328,7 +328,7 @@ namespace lanvozo.api
                         // Appends the first message of the server's error array to the log text; a
                         // body that isn't JSON, or has a null or empty error array, throws here
                         // and is swallowed, leaving the plain message.
-                        Json.Error errorJson = (Json.Error)Json.deserializeObject<Json.Error>((string)ex.Data["content"]);
+                        Json.Error errorJson = Json.deserializeObject<Json.Error>((string)ex.Data["content"]);
                         errorMessage += " - " + errorJson.error[0];
                     }
                     catch

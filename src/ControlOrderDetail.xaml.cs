@@ -193,7 +193,7 @@ namespace lanvozo
                     panelMultiYearValid.Visibility = (orderDetail.years > 1) ? Visibility.Visible : Visibility.Collapsed;
                     if (orderDetail.years > 1)
                     {
-                        txtMutliYearValid.Text = validFrom.ToShortDateString() + " - " + validTo.ToShortDateString();
+                        txtMultiYearValid.Text = validFrom.ToShortDateString() + " - " + validTo.ToShortDateString();
                         rectMultiYearValid.Width = 250 * (1 - (double)remainingDays / totalDays);
 
                         if (remainingDays > 375)
